@@ -13,6 +13,28 @@ using UnityEngine.UI;
 
 namespace Minofen.PortalSelector
 {
+    [BepInPlugin(Id, "Portal Selector", "1.0.0")]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        private const string Id = "Minofen.PortalSelector";
+        private static Plugin _instance;
+
+        private void Awake()
+        {
+            _instance = this;
+            new Harmony(Id).PatchAll(typeof(Plugin).Assembly);
+            DebugLog("Plugin: loaded, patches applied.");
+        }
+        private void Update()
+        {
+            PortalPeerSync.Update();
+            PortalDirectory.Update();
+            PortalConnection.Update();
+        }
+        internal static void DebugLog(string message) { _instance?.Logger.LogDebug(message); }
+        internal static void WarningLog(string message) { _instance?.Logger.LogWarning(message); }
+    }
+
     internal static class PortalPeerSync
     {
         private sealed class PortalNotice
@@ -199,6 +221,156 @@ namespace Minofen.PortalSelector
         internal Guid DestinationGuid;
         internal Vector3 DestinationPosition;
         internal DateTime? CreatedAtUtc;
+    }
+
+    /// <summary>
+    /// PortalZdoData kept on the portal's ZDO under the plugin's own keys. Position is the ZDO's own.
+    /// </summary>
+    internal static class PortalFields
+    {
+        private const string Prefix = "Minofen.PortalSelector.";
+        private const string NameKey = Prefix + "Name", GuidKey = Prefix + "Guid", CreatedKey = Prefix + "CreatedAtUtc";
+        private const string DestinationKey = Prefix + "DestinationGuid", DestinationPositionKey = Prefix + "DestinationPosition";
+
+        internal static PortalZdoData Read(ZDOID id)
+        {
+            ZDO zdo = PortalConnection.GetTarget(id);
+            return zdo == null ? null : Read(zdo);
+        }
+        internal static PortalZdoData Read(ZDO zdo)
+        {
+            long created = zdo.GetLong(CreatedKey, 0L);
+            return new PortalZdoData
+            {
+                Name = zdo.GetString(NameKey, ""),
+                Guid = ReadGuid(zdo, GuidKey),
+                Position = zdo.GetPosition(),
+                DestinationGuid = ReadGuid(zdo, DestinationKey),
+                DestinationPosition = zdo.GetVec3(DestinationPositionKey, Vector3.zero),
+                CreatedAtUtc = created == 0L ? (DateTime?)null : new DateTime(created, DateTimeKind.Utc)
+            };
+        }
+        private static Guid ReadGuid(ZDO zdo, string key) { return Guid.TryParse(zdo.GetString(key, ""), out Guid guid) ? guid : Guid.Empty; }
+
+        // Only this peer's own objects, or ones nobody owns, are given an identity.
+        internal static void EnsureIdentity(ZDOID id)
+        {
+            ZDO zdo = PortalConnection.GetTarget(id);
+            if (zdo == null || Read(zdo).Guid != Guid.Empty || (zdo.HasOwner() && !zdo.IsOwner()) || !Claim(id)) return;
+            zdo.Set(GuidKey, Guid.NewGuid().ToString("D"));
+            zdo.Set(CreatedKey, DateTime.UtcNow.Ticks);
+        }
+        internal static bool Claim(ZDOID id)
+        {
+            ZDO zdo = PortalConnection.GetTarget(id);
+            if (zdo == null) return false;
+            if (!zdo.IsOwner()) zdo.SetOwner(ZDOMan.GetSessionID());
+            return true;
+        }
+        internal static bool SetName(ZDOID id, string name)
+        {
+            if (!Claim(id)) return false;
+            PortalConnection.GetTarget(id).Set(NameKey, name ?? "");
+            return true;
+        }
+        internal static bool SetDestination(ZDOID id, Guid destination, Vector3 position)
+        {
+            ZDO zdo = PortalConnection.GetTarget(id);
+            if (zdo == null || !zdo.IsOwner()) return false;
+            zdo.Set(DestinationKey, destination == Guid.Empty ? "" : destination.ToString("D"));
+            zdo.Set(DestinationPositionKey, position);
+            return true;
+        }
+    }
+    #endregion
+
+    #region Portal
+    [HarmonyPatch]
+    internal static class PortalPatches
+    {
+        // E keeps the game's naming dialog; the alternate interact (Shift+E) chooses a destination.
+        [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.Interact))]
+        [HarmonyPrefix]
+        private static bool Interact(TeleportWorld __instance, bool hold, bool alt, ref bool __result)
+        {
+            if (hold || !alt) return true;
+            PortalDirectory.Request(__instance.m_nview.GetZDO().m_uid);
+            __result = true;
+            return false;
+        }
+
+        [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.GetText))]
+        [HarmonyPrefix]
+        private static bool GetText(TeleportWorld __instance, ref string __result)
+        {
+            __result = PortalFields.Read(__instance.m_nview.GetZDO()).Name;
+            return false;
+        }
+
+        // The typed text becomes the portal's own name; the vanilla tag, and so the game's link, stays as it is.
+        [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.SetText))]
+        [HarmonyPrefix]
+        private static bool SetText(TeleportWorld __instance, string text)
+        {
+            ZDOID id = __instance.m_nview.GetZDO().m_uid;
+            if (PortalFields.SetName(id, text)) PortalDirectory.CacheName(id, text);
+            return false;
+        }
+
+        // Without a route the game's own link applies.
+        [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.Teleport))]
+        [HarmonyPrefix]
+        private static bool Teleport(TeleportWorld __instance, Player player)
+        {
+            ZDOID id = __instance.m_nview.GetZDO().m_uid;
+            Guid destination = PlayerDestinations.Get(id);
+            if (destination == Guid.Empty) return true;
+            PortalConnection.Travel(player, id, destination);
+            return false;
+        }
+
+        // A prefix, so the destroyed object's fields can still be read.
+        [HarmonyPatch(typeof(ZDOMan), "HandleDestroyedZDO")]
+        [HarmonyPrefix]
+        private static void Destroyed(ZDOMan __instance, ZDOID uid) { PortalDirectory.OnDestroyedZDO(__instance, uid); }
+    }
+    #endregion
+
+    #region Session
+    [HarmonyPatch]
+    internal static class SessionPatches
+    {
+        [HarmonyPatch(typeof(Player), nameof(Player.OnSpawned))]
+        [HarmonyPostfix]
+        private static void Spawned(Player __instance)
+        {
+            if (__instance == Player.m_localPlayer) PortalDirectory.BeginStartupCleanup();
+        }
+
+        [HarmonyPatch(typeof(ZNet), "OnDestroy")]
+        [HarmonyPostfix]
+        private static void SessionEnded()
+        {
+            PortalDirectory.ResetStartupCleanup();
+            PortalPeerSync.Reset();
+        }
+
+        // A client asks for the area of a travel destination first, then of the portal that the startup check is on.
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.GetReferencePosition))]
+        [HarmonyPostfix]
+        private static void ReferencePosition(ref Vector3 __result)
+        {
+            if (PortalConnection.TryGetInterest(out Vector3 position) || PortalDirectory.TryGetStartupInterest(out position))
+                __result = position;
+        }
+
+        [HarmonyPatch(typeof(ZNet), "SendPeriodicData")]
+        [HarmonyPostfix]
+        private static void PeriodicDataSent()
+        {
+            if (PortalConnection.TryGetInterest(out _)) PortalConnection.MarkInterestSent();
+            else if (PortalDirectory.TryGetStartupInterest(out _)) PortalDirectory.MarkStartupInterestSent();
+        }
     }
     #endregion
 

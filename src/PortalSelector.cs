@@ -515,6 +515,15 @@ namespace Minofen.PortalSelector
         }
     }
 
+    /// <summary>
+    /// Hands the game's text dialog to PortalDialog: OK confirms the chosen destination.
+    /// </summary>
+    internal sealed class PortalSelectionReceiver : TextReceiver
+    {
+        public string GetText() => "";
+        public void SetText(string text) => PortalDialog.Confirm();
+    }
+
     internal static class PortalDisplay
     {
         internal static string Name(Guid guid)
