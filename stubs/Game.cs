@@ -431,9 +431,11 @@ public sealed class Game
         return true;
     }
 
-    // Logging out ends the network session; its objects are gone after the frame that follows.
+    // Logging out ends the network session; its objects are gone after the frame that follows, and what it owned is
+    // left to nobody, as the server does when a peer leaves.
     private void EndSession()
     {
+        foreach (ZDO zdo in m_world.Values) if (zdo.IsOwner()) zdo.SetOwner(0L);
         m_characterData = new Dictionary<string, string>(Player.m_localPlayer.m_customData);
         foreach (TeleportWorld portal in m_portals.Values) UnityEngine.Object.Destroy(portal.gameObject);
         m_portals.Clear();
