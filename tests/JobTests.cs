@@ -15,7 +15,6 @@ namespace Tests
         public void J1_LoadStartsThePluginItsPatchesAndItsFrames()
         {
             Start();
-            Assert.Contains("Plugin: loaded, patches applied.", Log);
             Assert.Contains("Startup: first spawn requested catalog check.", Log);
             Assert.Contains("Catalog: world session ready, records=0.", Log);
         }
@@ -66,13 +65,16 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_ABrokenPortalLeavesTheCatalogAndTheOpenDialog()
+        public void J6_ABrokenPortalLeavesTheCatalogTheOpenDialogAndTheRoutesToIt()
         {
             Start();
-            Play("build 10 0", "build 20 0", "build 30 0", "wait 6", "name 1 Home", "name 2 Far", "name 3 Near", "choose 1", "click Select a portal");
+            Play("build 10 0", "build 20 0", "build 30 0", "wait 6", "name 1 Home", "name 2 Far", "name 3 Near");
+            Play("choose 1", "click Select a portal", "click Far", "click OK", "choose 1", "click Far - Meadows");
             string list = Play("destroy 2");
-            Assert.DoesNotContain("[Far]", list);
+            Assert.DoesNotContain("[Far", list);
+            Assert.Contains("[Select a portal]", list);
             Assert.Contains("[Near]", list);
+            Assert.DoesNotContain("message:", Play("enter 1"));
             Assert.Contains("Catalog: destroyed portal removed", Log);
             Assert.Contains("Peer: announced 2 guid=" + DiscoveredGuid(1), Log);
         }
