@@ -416,9 +416,10 @@ public sealed class Game
         if (m_portals.TryGetValue(id, out TeleportWorld portal)) return portal;
         GameObject gameObject = new GameObject("portal");
         gameObject.transform.position = zdo.GetPosition();
-        gameObject.AddComponent<ZNetView>().m_zdo = zdo;
+        ZNetView view = gameObject.AddComponent<ZNetView>();
+        view.m_zdo = zdo;
         portal = gameObject.AddComponent<TeleportWorld>();
-        portal.m_nview = gameObject.GetComponent<ZNetView>();
+        portal.m_nview = view;
         return m_portals[id] = portal;
     }
     public bool DestroyPortal(ZDOID id)

@@ -67,7 +67,7 @@ namespace Tests
             Reply(49);
             Reply(48);
             Assert.DoesNotContain("count=49", Log);
-            Assert.Contains("Peer: received snapshot batch peer=" + Peer() + " count=48.", Log);
+            Assert.Contains("Peer: received snapshot batch peer=" + ZDOMan.GetSessionID() + " count=48.", Log);
         }
 
         [Fact]
@@ -120,8 +120,6 @@ namespace Tests
             Assert.Contains("Meadows\n  [Zed]\n  [Aardvark]\n  [Alpha]\n  Black Forest", Play("wait 0.1"));
             Assert.Contains("Meadows\n  [Aardvark]\n  [Alpha]\n  Black Forest", Play("destroy 3"));
         }
-
-        private static long Peer() => ZDOMan.GetSessionID();
 
         /// <summary>
         /// A snapshot batch from a peer that says it holds count entries, of new Guids unless one is given.
