@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using Debug = UnityEngine.Debug;
-using GameObject = UnityEngine.GameObject;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace Minofen.PortalSelector
 {

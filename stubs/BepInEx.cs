@@ -52,9 +52,3 @@ namespace BepInEx.Bootstrap
         }
     }
 }
-
-namespace BepInEx.Configuration
-{
-    // Named by the plugin's usings; the plugin keeps no settings.
-    public sealed class ConfigFile { }
-}
