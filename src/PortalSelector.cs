@@ -292,7 +292,7 @@ namespace Minofen.PortalSelector
                 text.enableAutoSizing = true;
                 text.fontSize = 20;
                 // Text auto-sizes between 16 and 20 so long names fit the picker.
-                text.fontSizeMin = PickerHeightIncrease;
+                text.fontSizeMin = 16;
                 text.fontSizeMax = 20;
             }
         }
@@ -352,8 +352,8 @@ namespace Minofen.PortalSelector
             // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right. Both points
             // used lie on the picker's lower edge, so their x difference is its width.
             var bottomLeft = panel.InverseTransformPoint(world[0]);
-            var topRight = panel.InverseTransformPoint(world[3]);
-            var root = Rect("Portal destinations", panel, new Vector2(topRight.x - bottomLeft.x, MenuHeight));
+            var bottomRight = panel.InverseTransformPoint(world[3]);
+            var root = Rect("Portal destinations", panel, new Vector2(bottomRight.x - bottomLeft.x, MenuHeight));
             root.anchorMax = root.anchorMin = new Vector2(0.5f, 0.5f);
             root.pivot = new Vector2(0, 1);
             // The list's top-left pivot goes to the picker's lower-left corner, so it opens
