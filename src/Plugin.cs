@@ -112,10 +112,9 @@ namespace Minofen.PortalSelector
             string text = data.ReadString();
             string name = data.ReadString();
             Vector3 position = data.ReadVector3();
-            Guid guid;
             // Remove carries ZDOID.None and an empty name, so only Upsert needs a real id. Names
             // over 50 characters and NaN or infinite positions reject the whole notice.
-            if ((kind != Upsert && kind != Remove) || (kind == Upsert && id == ZDOID.None) || !Guid.TryParse(text, out guid) || guid == Guid.Empty
+            if ((kind != Upsert && kind != Remove) || (kind == Upsert && id == ZDOID.None) || !Guid.TryParse(text, out Guid guid) || guid == Guid.Empty
                 || name.Length > 50 || !Finite(position.x) || !Finite(position.y) || !Finite(position.z)) return null;
             return new PortalNotice(world, kind, id, guid, name, position);
         }
@@ -196,10 +195,9 @@ namespace Minofen.PortalSelector
             {
                 string text = data.ReadString();
                 Vector3 position = data.ReadVector3();
-                Guid guid;
                 // Snapshot entries carry no name and are only queued as startup candidates, not
                 // applied directly. An invalid entry is skipped without stopping the rest.
-                if (Guid.TryParse(text, out guid) && guid != Guid.Empty && Finite(position.x) && Finite(position.y) && Finite(position.z)) PortalDirectory.QueueStartupCandidate(guid, position);
+                if (Guid.TryParse(text, out Guid guid) && guid != Guid.Empty && Finite(position.x) && Finite(position.y) && Finite(position.z)) PortalDirectory.QueueStartupCandidate(guid, position);
                 else Plugin.DebugLog("Peer: ignored invalid snapshot entry=" + index + ".");
             }
         }

@@ -283,9 +283,7 @@ namespace Minofen.PortalSelector
 
 		internal static void OnDestroyedZDO(ZDOMan manager, ZDOID id)
 		{
-			Player player = Player.m_localPlayer;
-			ZNet zNet = ZNet.instance;
-			if (player == null || zNet == null || manager != ZDOMan.instance)
+			if (Player.m_localPlayer == null || ZNet.instance == null || manager != ZDOMan.instance)
 				return;
 			LoadSession();
 			// The Guid is taken from the catalog first, then from the object's fields, then from
@@ -339,10 +337,10 @@ namespace Minofen.PortalSelector
 			if (Find(origin) == null || !PlayerPortalNames.IsNamed(origin))
 			{
 				Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Name this portal before choosing a destination.");
-                return;
-            }
-            PortalDialog.Open(origin, Records.Values.Where(record => !string.IsNullOrWhiteSpace(record.LastKnownName)).ToList());
-        }
+				return;
+			}
+			PortalDialog.Open(origin, Records.Values.Where(record => !string.IsNullOrWhiteSpace(record.LastKnownName)).ToList());
+		}
 
 		internal static void BeginStartupCleanup()
 		{
