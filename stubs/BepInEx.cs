@@ -29,7 +29,6 @@ namespace BepInEx.Logging
         private readonly string _source;
         public ManualLogSource(string source) { _source = source; }
         public void LogDebug(object data) { Write("Debug  ", data); }
-        public void LogInfo(object data) { Write("Info   ", data); }
         public void LogWarning(object data) { Write("Warning", data); }
         private void Write(string level, object data) { Console.WriteLine("[" + level + ":" + _source + "] " + data); }
     }
